@@ -1,0 +1,25 @@
+using System.Threading;
+using System.Threading.Tasks;
+using NorveTix.Core.Dns;
+
+namespace NorveTix.Client.Infrastructure;
+
+/// <summary>
+/// Every command completes synchronously without touching the network or DNS settings, so sessions
+/// can switch, pause and end normally.
+/// </summary>
+internal sealed class NoopDnsProtectionClient : IDnsProtectionClient
+{
+    public Task ActivateAsync(string sessionId, string socksHost, int socksPort, string remoteDns, CancellationToken cancellationToken) => Task.CompletedTask;
+    public Task RenewLeaseAsync(string sessionId, CancellationToken cancellationToken) => Task.CompletedTask;
+    public Task PauseForSwitchAsync(string sessionId, CancellationToken cancellationToken) => Task.CompletedTask;
+    public Task UpdateUpstreamAsync(string sessionId, string socksHost, int socksPort, string remoteDns, CancellationToken cancellationToken) => Task.CompletedTask;
+    public Task DeactivateAsync(string sessionId, CancellationToken cancellationToken) => Task.CompletedTask;
+    public Task RecoverAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+    /// <summary>
+    /// Positional arguments are assumed to be success first, then active, going by the summary that
+    /// status reports success with protection inactive. Callers therefore never see this client as
+    /// failing or as protecting.
+    /// </summary>
+    public Task<DnsProtectionCommandResponse> GetStatusAsync(CancellationToken cancellationToken) => Task.FromResult(new DnsProtectionCommandResponse(true, false, null, null));
+}
