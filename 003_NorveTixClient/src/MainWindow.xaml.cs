@@ -149,7 +149,7 @@ namespace NorveTix.Client
                 registrationLanguage,
                 AppVersion.ProductVersion,
                 fallbackApiBases: ControlClient.DefaultApiBases,
-                fallbackClient: _registrationFallbackHttpClient);
+                fallbackHttpClient: _registrationFallbackHttpClient);
             var windowClient = new RegistrationWindow(
                 _controlClient,
                 registrationClient,

@@ -1,3 +1,6 @@
+using System.Net;
+using System.Text.Json.Serialization;
+
 namespace NorveTix.Core.Dns;
 
 public sealed record DnsProtectionRequest(
@@ -24,9 +27,23 @@ public sealed record DnsProtectionState(
     DateTimeOffset ActivatedAt,
     IReadOnlyList<DnsInterfaceSnapshot> Interfaces);
 
-public sealed class DnsProtectionException : Exception
+/// <summary>
+/// One pipe message from the client: the command, the session it acts on, and the request for the
+/// commands that take one.
+/// </summary>
+public sealed record DnsProtectionPipeRequest(
+    [property: JsonConverter(typeof(JsonStringEnumConverter<DnsProtectionCommand>))] DnsProtectionCommand Command,
+    string? SessionId = null,
+    DnsProtectionRequest? Request = null);
+
+public sealed record DnsProtectionCommandResponse(bool Success, bool Active, string? ErrorCode, string? Message);
+
+public sealed record DnsResolutionResult(DnsResolutionPath Path, byte[] Payload);
+
+public sealed class DnsProtectionException(DnsProtectionFailureStage stage, string message, Exception? innerException = null)
+    : Exception(message, innerException)
 {
-    public DnsProtectionFailureStage Stage { get; }
+    public DnsProtectionFailureStage Stage { get; } = stage;
 
     /// <summary>
     /// Stable codes for callers to match on; any stage without its own arm, including an undefined
@@ -43,4 +60,48 @@ public sealed class DnsProtectionException : Exception
         DnsProtectionFailureStage.Restore => "restore_failed",
         _ => "dns_protection_failed"
     };
+}
+
+public enum DnsProtectionCommand { Activate, RenewLease, PauseForSwitch, UpdateUpstream, Deactivate, Recover, Shutdown, Status }
+public enum DnsProtectionFailureStage { RelayBind, UpstreamProbe, InterfaceCapture, StateSave, DnsApply, DnsFlush, Restore }
+/// <summary>
+/// Values are the DNS wire type codes, so the enum can be cast to the ushort in a question
+/// directly.
+/// </summary>
+public enum DnsRecordType : ushort { A = 1, Aaaa = 28 }
+public enum DnsResolutionPath { RemoteDnsOverSocks, DohOverSocks, PinnedFallback, ServFail }
+/// <summary>
+/// Values match the DNS RCODE field; only success and server failure are produced.
+/// </summary>
+public enum DnsResponseCode : byte { NoError = 0, ServerFailure = 2 }
+
+public static class DnsProtectionProtocol
+{
+    /// <summary>
+    /// The version suffix is part of the pipe name, so both ends must change it together.
+    /// </summary>
+    public const string PipeName = "NorveTix.DnsProtection.v1";
+    /// <summary>
+    /// Messages larger than 8 KiB on the pipe are outside the protocol limit.
+    /// </summary>
+    public const int MaxMessageBytes = 8 * 1024;
+}
+
+public interface IDnsProtectionStateStore
+{
+    Task SaveAsync(DnsProtectionState state, CancellationToken cancellationToken);
+    Task<DnsProtectionState?> LoadAsync(CancellationToken cancellationToken);
+    Task DeleteAsync(CancellationToken cancellationToken);
+}
+
+public interface IDnsInterfaceManager
+{
+    /// <summary>
+    /// The returned snapshots are the input for both ApplyLoopbackAsync and RestoreAsync, so
+    /// restore puts back exactly what was captured.
+    /// </summary>
+    Task<IReadOnlyList<DnsInterfaceSnapshot>> CaptureEligibleAsync(CancellationToken cancellationToken);
+    Task ApplyLoopbackAsync(IReadOnlyList<DnsInterfaceSnapshot> snapshots, CancellationToken cancellationToken);
+    Task RestoreAsync(IReadOnlyList<DnsInterfaceSnapshot> snapshots, CancellationToken cancellationToken);
+    Task FlushResolverCacheAsync(CancellationToken cancellationToken);
 }

@@ -16,5 +16,7 @@ public enum CalrezoUpgradeStatus
     /// </summary>
     Latest,
     Optional,
-    Forced
+    Forced,
+    Beta,
+    Stable
 }

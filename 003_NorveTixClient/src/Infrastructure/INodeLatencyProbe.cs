@@ -18,3 +18,8 @@ public enum NodeLatencyLevel
     Fair,
     Poor
 }
+
+/// <summary>
+/// RoundTrip is null when the host did not answer in time.
+/// </summary>
+public sealed record NodeLatencyProbeResult(NodeLatencyLevel Level, TimeSpan? RoundTrip);

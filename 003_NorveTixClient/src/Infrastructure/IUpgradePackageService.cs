@@ -20,3 +20,13 @@ public interface IUpgradePackageService
 
     void DeletePackage(VerifiedUpgradePackage package);
 }
+
+/// <summary>
+/// A downloaded installer whose size, SHA-256 and publisher were checked.
+/// </summary>
+public sealed record VerifiedUpgradePackage(string FilePath, string Version, string Sha256, long SizeBytes);
+
+/// <summary>
+/// TotalBytes is null when the size is not known.
+/// </summary>
+public sealed record UpgradePackageProgress(long BytesReceived, long? TotalBytes);

@@ -15,7 +15,8 @@ internal sealed class NoopDnsProtectionClient : IDnsProtectionClient
     public Task PauseForSwitchAsync(string sessionId, CancellationToken cancellationToken) => Task.CompletedTask;
     public Task UpdateUpstreamAsync(string sessionId, string socksHost, int socksPort, string remoteDns, CancellationToken cancellationToken) => Task.CompletedTask;
     public Task DeactivateAsync(string sessionId, CancellationToken cancellationToken) => Task.CompletedTask;
-    public Task RecoverAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+    public Task RecoverOrphanedAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+    public Task ShutdownBrokerAsync(CancellationToken cancellationToken) => Task.CompletedTask;
     /// <summary>
     /// Positional arguments are assumed to be success first, then active, going by the summary that
     /// status reports success with protection inactive. Callers therefore never see this client as
