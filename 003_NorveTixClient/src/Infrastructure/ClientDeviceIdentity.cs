@@ -1,4 +1,5 @@
 using System.IO;
+
 namespace NorveTix.Client.Infrastructure;
 
 /// <summary>
