@@ -59,7 +59,7 @@ internal sealed class DnsRelayRuntime : IDnsRelayRuntime
         var query = CreateProbeQuery();
         var result = await resolver.ResolveAsync(query, cancellationToken).ConfigureAwait(false);
         // Only the upstream paths count, so an answer from any other path still fails the probe.
-        bool viaRequestedUpstream = result.Path is DnsResolutionPath.SecureUpstream or DnsResolutionPath.PlainUpstream;
+        bool viaRequestedUpstream = result.Path is DnsResolutionPath.DohOverSocks or DnsResolutionPath.RemoteDnsOverSocks;
         if (!viaRequestedUpstream || !DnsResponseInspector.HasAddressAnswer(query, result.Payload)) {
             throw new IOException($"DNS relay health probe failed via {result.Path}");
         }
