@@ -1,0 +1,78 @@
+using System.IO.Pipes;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Text.Json;
+using NorveTix.Core.Dns;
+
+namespace NorveTix.DnsBroker;
+
+/// <summary>
+/// Serves one command per connection: one UTF-8 JSON line in, one JSON line out.
+/// </summary>
+internal sealed class DnsProtectionPipeServer(DnsProtectionCommandHandler handler, string pipeName)
+{
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+
+    /// <summary>
+    /// Runs until cancelled or until a Shutdown has been answered with success.
+    /// </summary>
+    public async Task RunAsync(CancellationToken cancellationToken) {
+        try {
+            while (true) {
+                await using var pipe = CreatePipe();
+                await pipe.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);
+                DnsProtectionPipeRequest? request = null;
+                DnsProtectionCommandResponse response;
+                try {
+                    var line = await ReadLineAsync(pipe, cancellationToken).ConfigureAwait(false);
+                    try {
+                        request = line is null ? null : JsonSerializer.Deserialize<DnsProtectionPipeRequest>(line, Json) ?? throw new JsonException("Empty request");
+                        response = request is null
+                            ? new(false, handler.Active, "message_too_large", $"Messages are limited to {DnsProtectionProtocol.MaxMessageBytes} bytes")
+                            : await handler.HandleAsync(request, cancellationToken).ConfigureAwait(false);
+                    }
+                    catch (JsonException exception) {
+                        response = new(false, handler.Active, "invalid_request", exception.Message);
+                    }
+                    byte[] answer = [.. JsonSerializer.SerializeToUtf8Bytes(response, Json), (byte)'\n'];
+                    await pipe.WriteAsync(answer, cancellationToken).ConfigureAwait(false);
+                }
+                catch (IOException exception) {
+                    // A client that went away costs only its own connection.
+                    DnsBrokerLog.Write("pipe.fail", exception.Message);
+                    continue;
+                }
+                if (request?.Command == DnsProtectionCommand.Shutdown && response.Success) return;
+            }
+        }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { }
+    }
+
+    /// <summary>
+    /// The first line, or null when it is longer than MaxMessageBytes; the end of the stream also
+    /// ends the line.
+    /// </summary>
+    private static async Task<byte[]?> ReadLineAsync(Stream stream, CancellationToken cancellationToken) {
+        var buffer = new byte[DnsProtectionProtocol.MaxMessageBytes + 1];
+        int length = 0;
+        while (length < buffer.Length) {
+            int read = await stream.ReadAsync(buffer.AsMemory(length), cancellationToken).ConfigureAwait(false);
+            if (read == 0) break;
+            int newline = Array.IndexOf(buffer, (byte)'\n', length, read);
+            if (newline >= 0) return buffer[..newline];
+            length += read;
+        }
+        return length < buffer.Length ? buffer[..length] : null;
+    }
+
+    /// <summary>
+    /// On Windows the pipe of the elevated broker is opened to signed-in users, whom the default
+    /// security gives read access only, so that the client can write its command.
+    /// </summary>
+    private NamedPipeServerStream CreatePipe() {
+        if (!OperatingSystem.IsWindows()) return new(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var security = new PipeSecurity();
+        security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        return NamedPipeServerStreamAcl.Create(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
+    }
+}
