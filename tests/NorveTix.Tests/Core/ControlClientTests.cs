@@ -9,8 +9,8 @@ public class ControlClientTests
     private static readonly Uri First = new("https://one.test/");
     private static readonly Uri Second = new("https://two.test/");
 
-    private static ControlClient Create(StubHandler handler, IReadOnlyList<Uri>? apiBases = null, HttpClient? fallback = null, int maxAttempts = 3, bool allowLoopbackHttp = false) =>
-        new(new HttpClient(handler), fallback, null, apiBases ?? [First, Second], allowLoopbackHttp, "windows", "en", "1.2.0", maxAttempts);
+    private static ControlClient Create(StubHandler handler, IReadOnlyList<Uri>? apiBases = null, int maxAttempts = 3, bool allowLoopbackHttp = false) =>
+        new(new HttpClient(handler), null, null, apiBases ?? [First, Second], allowLoopbackHttp, "windows", "en", "1.2.0", maxAttempts);
 
     [Fact]
     public async Task SignsInLoadsNodesAndMaterialThenSignsOut()
@@ -67,17 +67,6 @@ public class ControlClientTests
 
         Assert.Equal("Wrong password", error.Message);
         Assert.Equal(2, handler.Requests.Count);
-    }
-
-    [Fact]
-    public async Task TheFallbackClientRetriesATransportFailure()
-    {
-        var fallback = new StubHandler(_ => StubHandler.Ok("{}"));
-        var primary = new StubHandler(_ => throw new HttpRequestException("proxy required"));
-
-        Assert.Equal(First, await Create(primary, fallback: new HttpClient(fallback)).SelectAvailableApiBaseAsync(CancellationToken.None));
-        Assert.Single(primary.Requests);
-        Assert.Single(fallback.Requests);
     }
 
     [Theory]

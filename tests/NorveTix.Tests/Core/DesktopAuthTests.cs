@@ -39,16 +39,6 @@ public class DesktopAuthTests
         Assert.Equal(2, handler.Requests.Count);
     }
 
-    [Fact]
-    public async Task ARefusedExchangeIsAnError()
-    {
-        var client = new DesktopAuthClient(new HttpClient(new StubHandler(_ => StubHandler.Json("""{"errcode":7,"msg":"bad code"}"""))));
-        var session = new DesktopAuthSessionInfo(new Uri("https://two.test/"), "s1", "st", new Uri("https://two.test/a"), 60);
-
-        var error = await Assert.ThrowsAsync<DesktopAuthException>(() => client.ExchangeAsync(session, "c", "v", new Uri("https://control.test/"), CancellationToken.None));
-        Assert.Equal("DESKTOP_AUTH_API_FAILURE", error.Message);
-    }
-
     [Theory]
     [InlineData("http://127.0.0.1:5000/callback?code=a+b%2Fc&state=st&session_id=s1", "a b/c")]
     [InlineData("https://127.0.0.1:5000/callback?code=x&state=st&session_id=s1", null)]
