@@ -6,9 +6,23 @@ namespace NorveTix.Client
 {
     public partial class App : Application
     {
+        /// <summary>
+        /// Held by the primary instance for its whole life; disposed on exit.
+        /// </summary>
+        private SingleInstanceCoordinator? _singleInstance;
+
         protected override void OnStartup(StartupEventArgs e)
         {
             ClientDiagnosticLog.Write("app.startup.begin");
+            _singleInstance = SingleInstanceCoordinator.Create("NorveTix.Client");
+            if (!_singleInstance.IsPrimary)
+            {
+                // The running instance has been asked to bring its window back; this launch ends.
+                ClientDiagnosticLog.Write("app.secondary-launch", $"activation={_singleInstance.ActivationRequested}");
+                Shutdown();
+                return;
+            }
+
             // Marking dispatcher exceptions handled keeps the process and its tray icon alive
             // after a UI-thread fault instead of terminating.
             DispatcherUnhandledException += (_, args) =>
@@ -26,6 +40,12 @@ namespace NorveTix.Client
                 ClientDiagnosticLog.Write("app.main-window.created");
                 window.Show();
                 ClientDiagnosticLog.Write("app.main-window.shown");
+                _singleInstance.StartListening(() => Dispatcher.InvokeAsync(() =>
+                {
+                    window.Show();
+                    window.WindowState = WindowState.Normal;
+                    window.Activate();
+                }));
             }
             catch (Exception exception)
             {
@@ -36,6 +56,12 @@ namespace NorveTix.Client
             }
 
             ClientDiagnosticLog.Write("app.startup.end");
+        }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            _singleInstance?.Dispose();
+            base.OnExit(e);
         }
     }
 }
