@@ -1,3 +1,4 @@
+using System.IO;
 using System.IO.Pipes;
 using System.Text.Json;
 using NorveTix.Core.Dns;
