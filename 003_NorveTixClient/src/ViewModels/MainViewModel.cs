@@ -420,8 +420,9 @@ public sealed class MainViewModel : INotifyPropertyChanged
                 node.Latency = new NodeLatencyProbeResult(NodeLatencyLevel.Unavailable, null);
             }
         }));
+        var cooldown = Task.Delay(LatencyCooldown, _time);
         LatencyState = LatencyRefreshState.Cooldown;
-        await Task.Delay(LatencyCooldown, _time);
+        await cooldown;
         LatencyState = LatencyRefreshState.Idle;
     }
 
