@@ -22,15 +22,16 @@ public sealed class MainViewModelTests(Service standIn) : IClassFixture<Service>
 {
     private readonly Proxy _proxy = new();
     private readonly Secrets _secrets = new();
-    private readonly Recorder _http = new();
+    private readonly Recorder _recorder = new();
 
     private MainViewModel Create(INodeLatencyProbe? probe = null, TimeProvider? time = null)
     {
-        var control = new ControlClient(_http.Client, null, null, apiBases: [standIn.Base], allowLoopbackHttp: false, platform: "windows", locale: "en", "1.0.0", 3);
+        var http = new HttpClient(_recorder);
+        var control = new ControlClient(http, null, null, apiBases: [standIn.Base], allowLoopbackHttp: false, platform: "windows", locale: "en", "1.0.0", 3);
         return new MainViewModel(control, new CalrezoSdkHelperDataPlane(), _proxy, _secrets,
-            new UpgradePackageService(_http.Client, new Signed(), "NorveTix Test"), "1.0.0", probe, time,
-            new NoopDnsProtectionClient(), new PlanSummaryClient(_http.Client, [standIn.Base]),
-            new DesktopAuthFlow(new DesktopAuthClient(_http.Client, [standIn.Base]), new User(_http.Client)));
+            new UpgradePackageService(http, new Signed(), "NorveTix Test"), "1.0.0", probe, time,
+            new NoopDnsProtectionClient(), new PlanSummaryClient(http, [standIn.Base]),
+            new DesktopAuthFlow(new DesktopAuthClient(http, [standIn.Base]), new User(http)));
     }
 
     [Fact]
@@ -40,7 +41,7 @@ public sealed class MainViewModelTests(Service standIn) : IClassFixture<Service>
         vm.Username = Service.Email;
         vm.LoginCommand.Execute(null);
         Assert.Equal("Enter your email and password.", vm.StatusText);
-        Assert.Empty(_http.Paths);
+        Assert.Empty(_recorder.Paths);
 
         vm.Password = "wrong";
         vm.LoginCommand.Execute(null);
@@ -63,7 +64,7 @@ public sealed class MainViewModelTests(Service standIn) : IClassFixture<Service>
 
         Assert.Equal(Service.Email, vm.Username);
         Assert.Null(_secrets.Saved);
-        Assert.Contains("GET /v1/ping", _http.Paths);
+        Assert.Contains("GET /v1/ping", _recorder.Paths);
     }
 
     [Fact]
@@ -81,7 +82,7 @@ public sealed class MainViewModelTests(Service standIn) : IClassFixture<Service>
         vm.SelectedNode = vm.Nodes[1];
         await Until(() => vm.StatusText == "Connected to Taipei 1.");
         Assert.Equal(CalrezoConnectionState.Connected, vm.ConnectionState);
-        Assert.Equal(2, _http.Paths.Count(path => path == "POST /v1/connect"));
+        Assert.Equal(2, _recorder.Paths.Count(path => path == "POST /v1/connect"));
         await EchoesThroughAsync(port);
 
         vm.DisconnectCommand.Execute(null);
@@ -166,7 +167,7 @@ public sealed class MainViewModelTests(Service standIn) : IClassFixture<Service>
         Assert.True(await vm.ShutdownAsync(CancellationToken.None));
         Assert.Equal(CalrezoConnectionState.Disconnected, vm.ConnectionState);
         Assert.Equal(["restore", "restore"], _proxy.Calls.Where(call => call == "restore"));
-        Assert.Single(_http.Paths, "POST /v1/logout");
+        Assert.Single(_recorder.Paths, "POST /v1/logout");
     }
 
     private static async Task SignInAsync(MainViewModel vm)
@@ -199,20 +200,14 @@ public sealed class MainViewModelTests(Service standIn) : IClassFixture<Service>
         }
     }
 
-    private sealed class Recorder
+    private sealed class Recorder() : DelegatingHandler(new SocketsHttpHandler { UseProxy = false, AllowAutoRedirect = false })
     {
         public ConcurrentQueue<string> Paths { get; } = new();
-        public HttpClient Client { get; }
 
-        public Recorder() => Client = new HttpClient(new Handler(Paths));
-
-        private sealed class Handler(ConcurrentQueue<string> paths) : DelegatingHandler(new SocketsHttpHandler { UseProxy = false, AllowAutoRedirect = false })
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
-            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-            {
-                paths.Enqueue($"{request.Method} {request.RequestUri!.AbsolutePath}");
-                return base.SendAsync(request, cancellationToken);
-            }
+            Paths.Enqueue($"{request.Method} {request.RequestUri!.AbsolutePath}");
+            return base.SendAsync(request, cancellationToken);
         }
     }
 
