@@ -17,10 +17,14 @@ internal sealed class DnsProtectionPipeServer(DnsProtectionCommandHandler handle
     /// Runs until cancelled or until a Shutdown has been answered with success.
     /// </summary>
     public async Task RunAsync(CancellationToken cancellationToken) {
+        var next = CreatePipe();
         try {
             while (true) {
-                await using var pipe = CreatePipe();
-                await pipe.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);
+                await next.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);
+                // The next instance listens before this one closes, so a client that connects
+                // meanwhile waits for its turn instead of finding no pipe or a closed one.
+                await using var pipe = next;
+                next = CreatePipe();
                 DnsProtectionPipeRequest? request = null;
                 DnsProtectionCommandResponse response;
                 try {
@@ -46,6 +50,9 @@ internal sealed class DnsProtectionPipeServer(DnsProtectionCommandHandler handle
             }
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { }
+        finally {
+            await next.DisposeAsync().ConfigureAwait(false);
+        }
     }
 
     /// <summary>
@@ -70,9 +77,9 @@ internal sealed class DnsProtectionPipeServer(DnsProtectionCommandHandler handle
     /// security gives read access only, so that the client can write its command.
     /// </summary>
     private NamedPipeServerStream CreatePipe() {
-        if (!OperatingSystem.IsWindows()) return new(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        if (!OperatingSystem.IsWindows()) return new(pipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         var security = new PipeSecurity();
         security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
-        return NamedPipeServerStreamAcl.Create(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
+        return NamedPipeServerStreamAcl.Create(pipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
     }
 }
