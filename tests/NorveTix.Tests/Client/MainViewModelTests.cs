@@ -29,7 +29,7 @@ public sealed class MainViewModelTests(Service standIn) : IClassFixture<Service>
         var http = new HttpClient(_recorder);
         var control = new ControlClient(http, null, null, apiBases: [standIn.Base], allowLoopbackHttp: false, platform: "windows", locale: "en", "1.0.0", 3);
         return new MainViewModel(control, new CalrezoSdkHelperDataPlane(), _proxy, _secrets,
-            new UpgradePackageService(http, new Signed(), "NorveTix Test"), "1.0.0", probe, time,
+            new UpgradePackageService(http, new ClientNetworkTests.Signed("CN=NorveTix Test"), "NorveTix Test"), "1.0.0", probe, time,
             new NoopDnsProtectionClient(), new PlanSummaryClient(http, [standIn.Base]),
             new DesktopAuthFlow(new DesktopAuthClient(http, [standIn.Base]), new User(http)));
     }
@@ -266,11 +266,6 @@ public sealed class MainViewModelTests(Service standIn) : IClassFixture<Service>
         public TaskCompletionSource<NodeLatencyProbeResult> Answer { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
         public Task<NodeLatencyProbeResult> ProbeAsync(string host, TimeSpan timeout, CancellationToken cancellationToken) => Answer.Task;
-    }
-
-    private sealed class Signed : IAuthenticodeVerifier
-    {
-        public AuthenticodeVerificationResult Verify(string filePath) => new(true, "CN=NorveTix Test", null);
     }
 
     /// <summary>
