@@ -11,8 +11,6 @@ namespace NorveTix.DnsBroker;
 /// </summary>
 internal sealed class DnsProtectionPipeServer(DnsProtectionCommandHandler handler, string pipeName)
 {
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
-
     /// <summary>
     /// Runs until cancelled or until a Shutdown has been answered with success.
     /// </summary>
@@ -28,9 +26,9 @@ internal sealed class DnsProtectionPipeServer(DnsProtectionCommandHandler handle
                 DnsProtectionPipeRequest? request = null;
                 DnsProtectionCommandResponse response;
                 try {
-                    var line = await ReadLineAsync(pipe, cancellationToken).ConfigureAwait(false);
+                    var line = await DnsProtectionProtocol.ReadLineAsync(pipe, cancellationToken).ConfigureAwait(false);
                     try {
-                        request = line is null ? null : JsonSerializer.Deserialize<DnsProtectionPipeRequest>(line, Json) ?? throw new JsonException("Empty request");
+                        request = line is null ? null : JsonSerializer.Deserialize<DnsProtectionPipeRequest>(line, DnsProtectionProtocol.JsonOptions) ?? throw new JsonException("Empty request");
                         response = request is null
                             ? new(false, handler.Active, "message_too_large", $"Messages are limited to {DnsProtectionProtocol.MaxMessageBytes} bytes")
                             : await handler.HandleAsync(request, cancellationToken).ConfigureAwait(false);
@@ -38,7 +36,7 @@ internal sealed class DnsProtectionPipeServer(DnsProtectionCommandHandler handle
                     catch (JsonException exception) {
                         response = new(false, handler.Active, "invalid_request", exception.Message);
                     }
-                    byte[] answer = [.. JsonSerializer.SerializeToUtf8Bytes(response, Json), (byte)'\n'];
+                    byte[] answer = [.. JsonSerializer.SerializeToUtf8Bytes(response, DnsProtectionProtocol.JsonOptions), (byte)'\n'];
                     await pipe.WriteAsync(answer, cancellationToken).ConfigureAwait(false);
                 }
                 catch (IOException exception) {
@@ -53,23 +51,6 @@ internal sealed class DnsProtectionPipeServer(DnsProtectionCommandHandler handle
         finally {
             await next.DisposeAsync().ConfigureAwait(false);
         }
-    }
-
-    /// <summary>
-    /// The first line, or null when it is longer than MaxMessageBytes; the end of the stream also
-    /// ends the line.
-    /// </summary>
-    private static async Task<byte[]?> ReadLineAsync(Stream stream, CancellationToken cancellationToken) {
-        var buffer = new byte[DnsProtectionProtocol.MaxMessageBytes + 1];
-        int length = 0;
-        while (length < buffer.Length) {
-            int read = await stream.ReadAsync(buffer.AsMemory(length), cancellationToken).ConfigureAwait(false);
-            if (read == 0) break;
-            int newline = Array.IndexOf(buffer, (byte)'\n', length, read);
-            if (newline >= 0) return buffer[..newline];
-            length += read;
-        }
-        return length < buffer.Length ? buffer[..length] : null;
     }
 
     /// <summary>

@@ -10,7 +10,7 @@ if (!Environment.IsPrivilegedProcess) {
 var handler = new DnsProtectionCommandHandler(
     new DnsRelayRuntime(),
     new WindowsDnsInterfaceManager(),
-    new DnsProtectionStateStore(DnsProtectionStateStore.DefaultPath),
+    new DnsProtectionStateStore(DnsProtectionProtocol.StateFilePath),
     TimeProvider.System,
     TimeSpan.FromMinutes(2));
 // State left by a crash is restored before the first client command.

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace NorveTix.Core.Dns;
@@ -85,6 +86,36 @@ public static class DnsProtectionProtocol
     /// Messages larger than 8 KiB on the pipe are outside the protocol limit.
     /// </summary>
     public const int MaxMessageBytes = 8 * 1024;
+
+    /// <summary>
+    /// The broker keeps this file while protection is active; the client looks for it at start.
+    /// </summary>
+    public static readonly string StateFilePath = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "NorveTix", "dns-protection-state.json");
+
+    /// <summary>
+    /// Both ends of the pipe, and the state file, use these settings.
+    /// </summary>
+    public static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+
+    /// <summary>
+    /// The first line of a pipe message, or null when it is longer than MaxMessageBytes; the end
+    /// of the stream also ends the line.
+    /// </summary>
+    public static async Task<byte[]?> ReadLineAsync(Stream stream, CancellationToken cancellationToken)
+    {
+        var buffer = new byte[MaxMessageBytes + 1];
+        var length = 0;
+        while (length < buffer.Length)
+        {
+            var read = await stream.ReadAsync(buffer.AsMemory(length), cancellationToken).ConfigureAwait(false);
+            if (read == 0) break;
+            var newline = Array.IndexOf(buffer, (byte)'\n', length, read);
+            if (newline >= 0) return buffer[..newline];
+            length += read;
+        }
+        return length < buffer.Length ? buffer[..length] : null;
+    }
 }
 
 public interface IDnsProtectionStateStore

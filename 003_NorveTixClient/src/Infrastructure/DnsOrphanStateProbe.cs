@@ -1,4 +1,5 @@
 using System.IO;
+using NorveTix.Core.Dns;
 
 namespace NorveTix.Client.Infrastructure;
 
@@ -8,8 +9,5 @@ namespace NorveTix.Client.Infrastructure;
 /// </summary>
 internal sealed class DnsOrphanStateProbe : IDnsOrphanStateProbe
 {
-    private static readonly string StatePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "NorveTix", "dns-protection-state.json");
-
-    public bool Exists() => File.Exists(StatePath);
+    public bool Exists() => File.Exists(DnsProtectionProtocol.StateFilePath);
 }

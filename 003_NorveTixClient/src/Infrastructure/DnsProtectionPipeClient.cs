@@ -13,7 +13,6 @@ internal sealed class DnsProtectionPipeClient(
     IDnsOrphanStateProbe orphanStateProbe,
     string pipeName = DnsProtectionProtocol.PipeName) : IDnsProtectionClient
 {
-    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(10);
 
     public Task ActivateAsync(string sessionId, string socksHost, int socksPort, string remoteDns, CancellationToken cancellationToken) =>
@@ -64,21 +63,12 @@ internal sealed class DnsProtectionPipeClient(
     {
         await using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         await pipe.ConnectAsync(connectTimeout, cancellationToken).ConfigureAwait(false);
-        await pipe.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(request, JsonOptions).Append((byte)'\n').ToArray(), cancellationToken).ConfigureAwait(false);
+        await pipe.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(request, DnsProtectionProtocol.JsonOptions).Append((byte)'\n').ToArray(), cancellationToken).ConfigureAwait(false);
         await pipe.FlushAsync(cancellationToken).ConfigureAwait(false);
 
-        var buffer = new byte[DnsProtectionProtocol.MaxMessageBytes + 1];
-        var length = 0;
-        var end = -1;
-        int read;
-        while (end < 0 && (read = await pipe.ReadAsync(buffer.AsMemory(length), cancellationToken).ConfigureAwait(false)) > 0)
-        {
-            end = Array.IndexOf(buffer, (byte)'\n', length, read);
-            length += read;
-            if (end < 0 && length > DnsProtectionProtocol.MaxMessageBytes)
-                throw new InvalidDataException("DNS broker response exceeds the message limit");
-        }
-        return JsonSerializer.Deserialize<DnsProtectionCommandResponse>(buffer.AsSpan(0, end < 0 ? length : end), JsonOptions)
+        var line = await DnsProtectionProtocol.ReadLineAsync(pipe, cancellationToken).ConfigureAwait(false)
+            ?? throw new InvalidDataException("DNS broker response exceeds the message limit");
+        return JsonSerializer.Deserialize<DnsProtectionCommandResponse>(line, DnsProtectionProtocol.JsonOptions)
             ?? throw new InvalidDataException("DNS broker sent an empty response");
     }
 }
