@@ -98,11 +98,11 @@ public sealed class ControlClient : IControlClient
         var (_, json) = await SendAsync(_serviceApiBases, () => new HttpRequestMessage(HttpMethod.Get, path), cancellationToken).ConfigureAwait(false);
         var data = ControlPlaneParser.ReadData(json, "The upgrade check failed.");
         // The status text names the enum member; a name it does not know cannot be acted on.
-        if (!Enum.TryParse<CalrezoUpgradeStatus>(ReadString(data, "status"), ignoreCase: true, out var status))
+        if (!Enum.TryParse<CalrezoUpgradeStatus>(ControlPlaneParser.ReadString(data, "status"), ignoreCase: true, out var status))
             throw new ControlApiException("The upgrade response is invalid.");
-        var downloadUrl = Uri.TryCreate(ReadString(data, "download_url"), UriKind.Absolute, out var uri) ? uri : null;
+        var downloadUrl = Uri.TryCreate(ControlPlaneParser.ReadString(data, "download_url"), UriKind.Absolute, out var uri) ? uri : null;
         long? size = data.TryGetProperty("size", out var sizeElement) && sizeElement.TryGetInt64(out var bytes) ? bytes : null;
-        return new CalrezoUpgradeCheckResult(status, ReadString(data, "latest_version") ?? _version, downloadUrl, ReadString(data, "sha256"), size);
+        return new CalrezoUpgradeCheckResult(status, ControlPlaneParser.ReadString(data, "latest_version") ?? _version, downloadUrl, ControlPlaneParser.ReadString(data, "sha256"), size);
     }
 
     public async Task LogoutAsync(CalrezoSession session, CancellationToken cancellationToken)
@@ -183,9 +183,6 @@ public sealed class ControlClient : IControlClient
         }
         return bases;
     }
-
-    private static string? ReadString(JsonElement data, string name) =>
-        data.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(value.GetString()) ? value.GetString() : null;
 
     private static T Deserialize<T>(JsonElement element)
     {

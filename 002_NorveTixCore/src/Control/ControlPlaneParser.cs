@@ -8,13 +8,9 @@ public static class ControlPlaneParser
     public static CalrezoSession ParseLogin(string json, string email, Uri controlApiBaseUri)
     {
         var data = ReadData(json, "Sign-in failed.");
-        if (!data.TryGetProperty("token", out var token) || token.ValueKind != JsonValueKind.String || string.IsNullOrWhiteSpace(token.GetString()))
-            throw new ControlApiException("Sign-in response is incomplete.");
+        var token = ReadString(data, "token") ?? throw new ControlApiException("Sign-in response is incomplete.");
         // The service's spelling of the address wins over the typed one.
-        var accountEmail = data.TryGetProperty("email", out var value) && value.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(value.GetString())
-            ? value.GetString()!
-            : email.Trim();
-        return new CalrezoSession(accountEmail, token.GetString()!, controlApiBaseUri);
+        return new CalrezoSession(ReadString(data, "email") ?? email.Trim(), token, controlApiBaseUri);
     }
 
     /// <summary>
@@ -30,11 +26,7 @@ public static class ControlPlaneParser
             if (root.ValueKind != JsonValueKind.Object)
                 throw new ControlApiException("The service response is invalid.");
             if (!root.TryGetProperty("errcode", out var code) || code.ToString() != "0")
-            {
-                throw new ControlApiException(root.TryGetProperty("msg", out var msg) && msg.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(msg.GetString())
-                    ? msg.GetString()!
-                    : failureMessage);
-            }
+                throw new ControlApiException(ReadString(root, "msg") ?? failureMessage);
             return root.TryGetProperty("data", out var data) && data.ValueKind == JsonValueKind.Object
                 ? data.Clone()
                 : JsonDocument.Parse("{}").RootElement.Clone();
@@ -44,4 +36,10 @@ public static class ControlPlaneParser
             throw new ControlApiException("The service response is invalid.", exception);
         }
     }
+
+    /// <summary>
+    /// A non-blank string member of data, else null.
+    /// </summary>
+    internal static string? ReadString(JsonElement data, string name) =>
+        data.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(value.GetString()) ? value.GetString() : null;
 }

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Net.Http.Headers;
-using System.Text.Json;
 using NorveTix.Core.Control;
 
 namespace NorveTix.Core.Plans;
@@ -31,13 +30,10 @@ public sealed class PlanSummaryClient(HttpClient httpClient, IReadOnlyList<Uri>?
             catch (TaskCanceledException exception) when (!cancellationToken.IsCancellationRequested) { lastFailure = exception; continue; }
 
             var data = ControlPlaneParser.ReadData(json, "The plan could not be loaded.");
-            var name = ReadString(data, "name") ?? throw new ControlApiException("The plan response is incomplete.");
-            var expiresAt = DateTimeOffset.TryParse(ReadString(data, "expires_at"), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var expiry) ? expiry : (DateTimeOffset?)null;
-            return new CalrezoPlanSummary(name, ReadString(data, "summary") ?? string.Empty, expiresAt);
+            var name = ControlPlaneParser.ReadString(data, "name") ?? throw new ControlApiException("The plan response is incomplete.");
+            var expiresAt = DateTimeOffset.TryParse(ControlPlaneParser.ReadString(data, "expires_at"), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var expiry) ? expiry : (DateTimeOffset?)null;
+            return new CalrezoPlanSummary(name, ControlPlaneParser.ReadString(data, "summary") ?? string.Empty, expiresAt);
         }
         throw new ControlApiException("The NorveTix service could not be reached.", lastFailure);
     }
-
-    private static string? ReadString(JsonElement data, string name) =>
-        data.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(value.GetString()) ? value.GetString() : null;
 }
