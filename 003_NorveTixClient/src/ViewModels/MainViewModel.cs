@@ -430,11 +430,10 @@ public sealed class MainViewModel : INotifyPropertyChanged
     /// Starts the local proxies, points the system proxy at the HTTP one and DNS protection at the
     /// SOCKS one; a failure undoes what was done.
     /// </summary>
-    private async Task ConnectAsync()
+    private Task ConnectAsync()
     {
-        if (_session is not { } session || SelectedNode is not { } node) return;
-        ConnectionState = Connecting;
-        try
+        if (_session is not { } session || SelectedNode is not { } node) return Task.CompletedTask;
+        return ChangeNodeAsync(Connecting, "connect", node, async () =>
         {
             var material = await _control.GetConnectionMaterialAsync(session, node.Node.Id, CancellationToken.None);
             var endpoints = _endpoints = await _dataPlane.StartAsync(material, CancellationToken.None);
@@ -443,39 +442,38 @@ public sealed class MainViewModel : INotifyPropertyChanged
             var dnsSessionId = Guid.NewGuid().ToString("N");
             await _dns.ActivateAsync(dnsSessionId, LocalHost, endpoints.SocksPort, material.RemoteDns, CancellationToken.None);
             _dnsSessionId = dnsSessionId;
-            _connectedNode = node;
             _leaseRenewal = new CancellationTokenSource();
             _ = RenewLeaseAsync(dnsSessionId, _leaseRenewal.Token);
-            ConnectionState = Connected;
-            StatusText = F("Connected", node.Node.Name);
-        }
-        catch (Exception exception)
-        {
-            Fail("connect", exception);
-            await TearDownAsync(CancellationToken.None);
-            ConnectionState = Error;
-        }
+        });
     }
 
     /// <summary>
-    /// Keeps the listeners and the loopback DNS; a failure disconnects.
+    /// Keeps the listeners and the loopback DNS.
     /// </summary>
-    private async Task SwitchAsync(NodeItem node)
+    private Task SwitchAsync(NodeItem node) => ChangeNodeAsync(Switching, "switch", node, async () =>
     {
-        ConnectionState = Switching;
+        await _dns.PauseForSwitchAsync(_dnsSessionId!, CancellationToken.None);
+        var material = await _control.GetConnectionMaterialAsync(_session!, node.Node.Id, CancellationToken.None);
+        await _dataPlane.SwitchAsync(material, CancellationToken.None);
+        await _dns.UpdateUpstreamAsync(_dnsSessionId!, LocalHost, _endpoints!.SocksPort, material.RemoteDns, CancellationToken.None);
+    });
+
+    /// <summary>
+    /// Runs the steps that carry the tunnel to the node; a failure undoes the whole connection.
+    /// </summary>
+    private async Task ChangeNodeAsync(CalrezoConnectionState state, string logEvent, NodeItem node, Func<Task> steps)
+    {
+        ConnectionState = state;
         try
         {
-            await _dns.PauseForSwitchAsync(_dnsSessionId!, CancellationToken.None);
-            var material = await _control.GetConnectionMaterialAsync(_session!, node.Node.Id, CancellationToken.None);
-            await _dataPlane.SwitchAsync(material, CancellationToken.None);
-            await _dns.UpdateUpstreamAsync(_dnsSessionId!, LocalHost, _endpoints!.SocksPort, material.RemoteDns, CancellationToken.None);
+            await steps();
             _connectedNode = node;
             ConnectionState = Connected;
             StatusText = F("Connected", node.Node.Name);
         }
         catch (Exception exception)
         {
-            Fail("switch", exception);
+            Fail(logEvent, exception);
             await TearDownAsync(CancellationToken.None);
             ConnectionState = Error;
         }
