@@ -285,7 +285,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
     public void UseRegistrationApiBaseForNextLogin(Uri apiBase) => _registrationApiBase = apiBase;
 
     /// <summary>
-    /// Disconnects, stops the DNS broker and signs out; true only when every step succeeded.
+    /// Disconnects, stops the DNS broker and signs out; true when the network and the broker were
+    /// put back, whether or not the sign-out reached the service.
     /// </summary>
     public async Task<bool> ShutdownAsync(CancellationToken cancellationToken)
     {
@@ -294,7 +295,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         completed &= await TryAsync(() => _dns.ShutdownBrokerAsync(cancellationToken), "dns.shutdown-broker");
         if (_session is { } session && await TryAsync(() => _control.LogoutAsync(session, cancellationToken), "logout"))
             _session = null;
-        return completed && _session is null;
+        return completed;
     }
 
     public void ReportNetworkRestoreFailure() => StatusText = T("NetworkRestoreFailed");

@@ -157,16 +157,21 @@ public sealed class MainViewModelTests(Service standIn) : IClassFixture<Service>
         vm.ConnectCommand.Execute(null);
         await Until(() => vm.ConnectionState == CalrezoConnectionState.Connected);
 
-        _proxy.FailRestore = true;
+        _proxy.FailRestore = _recorder.Offline = true;
         Assert.False(await vm.ShutdownAsync(CancellationToken.None));
         Assert.Equal(CalrezoConnectionState.Error, vm.ConnectionState);
         vm.ReportNetworkRestoreFailure();
         Assert.StartsWith("The network settings could not be restored.", vm.StatusText);
 
+        // A refused sign-out does not fail the shutdown; the next one signs out.
         _proxy.FailRestore = false;
         Assert.True(await vm.ShutdownAsync(CancellationToken.None));
         Assert.Equal(CalrezoConnectionState.Disconnected, vm.ConnectionState);
         Assert.Equal(["restore", "restore"], _proxy.Calls.Where(call => call == "restore"));
+        _recorder.Offline = false;
+        _recorder.Paths.Clear();
+        Assert.True(await vm.ShutdownAsync(CancellationToken.None));
+        Assert.True(await vm.ShutdownAsync(CancellationToken.None));
         Assert.Single(_recorder.Paths, "POST /v1/logout");
     }
 
@@ -203,11 +208,12 @@ public sealed class MainViewModelTests(Service standIn) : IClassFixture<Service>
     private sealed class Recorder() : DelegatingHandler(new SocketsHttpHandler { UseProxy = false, AllowAutoRedirect = false })
     {
         public ConcurrentQueue<string> Paths { get; } = new();
+        public bool Offline { get; set; }
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             Paths.Enqueue($"{request.Method} {request.RequestUri!.AbsolutePath}");
-            return base.SendAsync(request, cancellationToken);
+            return Offline ? throw new HttpRequestException("The network is down.") : base.SendAsync(request, cancellationToken);
         }
     }
 
