@@ -26,7 +26,7 @@ internal sealed class DnsProtectionCommandHandler(
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try {
             if (request.Command is Activate && Active) return Refuse("already_active", "DNS protection is already active");
-            if (request.Command is RenewLease or PauseForSwitch or UpdateUpstream or Deactivate && _active?.SessionId != request.SessionId) {
+            if (request.Command is RenewLease or PauseForSwitch or UpdateUpstream or Deactivate && (_active is null || _active.SessionId != request.SessionId)) {
                 return Refuse("session_mismatch", "No active DNS protection for this session");
             }
             switch (request.Command) {

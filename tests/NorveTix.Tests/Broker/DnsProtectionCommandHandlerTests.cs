@@ -43,6 +43,8 @@ public sealed class DnsProtectionCommandHandlerTests : IDisposable
     [Fact]
     public async Task ForeignSessionAndOversizedMessage_AreRefused() {
         StartServer();
+        var inactive = await SendAsync(UpdateUpstream, null);
+        Assert.Equal(("session_mismatch", ""), (inactive.ErrorCode, Calls));
         await SendAsync(Activate);
         var foreign = await SendAsync(Deactivate, "s2");
         Assert.Equal(("session_mismatch", true), (foreign.ErrorCode, foreign.Active));
