@@ -18,7 +18,8 @@ internal sealed class WindowsDnsInterfaceManager : IDnsInterfaceManager
                 || adapter.NetworkInterfaceType is NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel) continue;
             var properties = adapter.GetIPProperties();
             var families = properties.UnicastAddresses.Select(unicast => unicast.Address.AddressFamily).ToList();
-            var (v4, v6) = DnsNameServerList.CaptureStaticServers(ReadStaticServers(adapter.Id), properties.DnsAddresses);
+            var v4 = DnsNameServerList.CaptureStaticServers(ReadStaticServers(adapter.Id, "Tcpip"), properties.DnsAddresses).V4Servers;
+            var v6 = DnsNameServerList.CaptureStaticServers(ReadStaticServers(adapter.Id, "Tcpip6"), properties.DnsAddresses).V6Servers;
             snapshots.Add(new DnsInterfaceSnapshot(adapter.Id, adapter.Name, v4 ?? "", v6 ?? "", v4 is not null, v6 is not null,
                 families.Contains(AddressFamily.InterNetwork), families.Contains(AddressFamily.InterNetworkV6)));
         }
@@ -67,13 +68,11 @@ internal sealed class WindowsDnsInterfaceManager : IDnsInterfaceManager
     }
 
     /// <summary>
-    /// The NameServer values of the interface's Tcpip and Tcpip6 keys; none off Windows.
+    /// The NameServer value of the interface's key under the service (Tcpip or Tcpip6); none off Windows.
     /// </summary>
-    private static IEnumerable<string> ReadStaticServers(string interfaceId) {
+    private static IEnumerable<string> ReadStaticServers(string interfaceId, string service) {
         if (!OperatingSystem.IsWindows()) yield break;
-        foreach (var service in new[] { "Tcpip", "Tcpip6" }) {
-            using var key = Registry.LocalMachine.OpenSubKey($@"SYSTEM\CurrentControlSet\Services\{service}\Parameters\Interfaces\{interfaceId}");
-            if (DnsNameServerList.FromRegistryValue(key?.GetValue("NameServer")) is { } servers) yield return servers;
-        }
+        using var key = Registry.LocalMachine.OpenSubKey($@"SYSTEM\CurrentControlSet\Services\{service}\Parameters\Interfaces\{interfaceId}");
+        if (DnsNameServerList.FromRegistryValue(key?.GetValue("NameServer")) is { } servers) yield return servers;
     }
 }
