@@ -96,7 +96,9 @@ public partial class RegistrationWindow : Window
             StatusText.Foreground = Brushes.SeaGreen;
             SetCodeSendAutomationState("code-send-succeeded");
         }
-        catch (Exception ex) when (ex is RegistrationCodeDeliveryUncertainException or TimeoutException)
+        // Only a send that may have reached the server is uncertain; a timeout while choosing the
+        // API base leaves _apiBase null and fails like any other error, with no cooldown.
+        catch (Exception ex) when (ex is RegistrationCodeDeliveryUncertainException or TimeoutException && _apiBase is not null)
         {
             if (_closed) return;
             StartCooldown(60);
@@ -127,6 +129,7 @@ public partial class RegistrationWindow : Window
             || PasswordInput.Password != ConfirmPasswordInput.Password
             || LegalConsent.IsChecked != true)
         {
+            StatusText.Foreground = Brushes.IndianRed;
             StatusText.Text = _invalidRegistrationMessage;
             SetRegistrationAutomationState("registration-submit-invalid-input");
             return;
@@ -154,6 +157,7 @@ public partial class RegistrationWindow : Window
         }
         catch (Exception ex)
         {
+            StatusText.Foreground = Brushes.IndianRed;
             StatusText.Text = SafeMessage(ex);
             SetRegistrationAutomationState(RegistrationSubmitFailureAutomationState(ex));
         }
