@@ -150,7 +150,7 @@ namespace NorveTix.Client
                 AppVersion.ProductVersion,
                 fallbackApiBases: ControlClient.DefaultApiBases,
                 fallbackHttpClient: _registrationFallbackHttpClient);
-            var windowClient = new RegistrationWindow(
+            var registrationWindow = new RegistrationWindow(
                 _controlClient,
                 registrationClient,
                 _viewModel.Language)
@@ -158,20 +158,20 @@ namespace NorveTix.Client
                 Owner = this
             };
             // A cancelled or failed registration leaves the login fields untouched.
-            if (windowClient.ShowDialog() != true)
+            if (registrationWindow.ShowDialog() != true)
             {
                 return;
             }
 
-            _viewModel.Username = windowClient.RegisteredEmail;
-            _viewModel.Password = windowClient.RegisteredPassword;
+            _viewModel.Username = registrationWindow.RegisteredEmail;
+            _viewModel.Password = registrationWindow.RegisteredPassword;
             // Setting the PasswordBox raises PasswordChanged, which also mirrors the value into
             // the reveal box.
-            PasswordInput.Password = windowClient.RegisteredPassword;
+            PasswordInput.Password = registrationWindow.RegisteredPassword;
             // A null API base leaves the next login on the default bases.
-            if (windowClient.RegisteredApiBase is not null)
+            if (registrationWindow.RegisteredApiBase is not null)
             {
-                _viewModel.UseRegistrationApiBaseForNextLogin(windowClient.RegisteredApiBase);
+                _viewModel.UseRegistrationApiBaseForNextLogin(registrationWindow.RegisteredApiBase);
             }
 
             // Signs in with the new account only if the command currently allows it.
@@ -401,14 +401,14 @@ namespace NorveTix.Client
             var icon = new Forms.NotifyIcon
             {
                 Text = "NorveTix",
-                Icon = _trayBrandIcon ?? System.Drawing.SystemIcons.Application,
+                Icon = _trayBrandIcon ?? SystemIcons.Application,
                 Visible = true,
                 ContextMenuStrip = contextMenu
             };
             // A left click restores the window; a right click opens the context menu.
             icon.MouseUp += (_, args) =>
             {
-                if (args.Button == System.Windows.Forms.MouseButtons.Left)
+                if (args.Button == Forms.MouseButtons.Left)
                 {
                     ShowFromTray();
                 }
@@ -517,7 +517,7 @@ namespace NorveTix.Client
 
         private static HttpClient CreateSystemHttpClient(TimeSpan timeout)
         {
-            var httpClient = new HttpClient(new HttpClientHandler
+            return new HttpClient(new HttpClientHandler
             {
                 UseProxy = true,
                 UseDefaultCredentials = true
@@ -525,7 +525,6 @@ namespace NorveTix.Client
             {
                 Timeout = timeout
             };
-            return httpClient;
         }
 
         private void ShowFromTray()

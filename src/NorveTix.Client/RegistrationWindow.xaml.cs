@@ -112,9 +112,8 @@ public partial class RegistrationWindow : Window
             // A server retry-after extends the cooldown. StartCooldown never shortens one already
             // running.
             if (ex is RegistrationApiException { RetryAfterSeconds: > 0 } retry) StartCooldown(retry.RetryAfterSeconds!.Value);
-            var safeMessage = SafeMessage(ex);
             StatusText.Foreground = Brushes.IndianRed;
-            StatusText.Text = safeMessage;
+            StatusText.Text = SafeMessage(ex);
             SetCodeSendAutomationState(CodeSendFailureAutomationState(ex));
         }
         finally { SetBusy(false); }
@@ -270,7 +269,7 @@ public partial class RegistrationWindow : Window
     /// 30 becomes "Too many requests. Retry after 30 seconds."
     /// </summary>
     private string SafeMessage(Exception ex) => ex is RegistrationApiException { RetryAfterSeconds: int seconds } api ? string.Format(_retryAfterFormat, api.Message, seconds) : ex.Message;
-    private static void Open(string url) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+    private static void Open(string url) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
     private void Terms_OnClick(object sender, RoutedEventArgs e) => Open("https://portal.example/terms.html");
     private void Privacy_OnClick(object sender, RoutedEventArgs e) => Open("https://portal.example/privacy-policy.html");
 
