@@ -1,4 +1,7 @@
 using System.Buffers.Binary;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using NorveTix.Core.Dns;
 
 namespace NorveTix.DnsBroker;
@@ -20,15 +23,15 @@ internal sealed class DnsRelayRuntime : IDnsRelayRuntime
 
             var transport = new SocksDnsUpstreamTransport(request.SocksHost, request.SocksPort);
             var resolver = new DnsResolutionPolicy(transport, request.RemoteDns, null, null, null, LogResolutionFailure);
-            var ipv4 = new LocalDnsRelayServer(resolver, System.Net.IPAddress.Loopback, 53, 64, LogResolutionPath);
+            var ipv4 = new LocalDnsRelayServer(resolver, IPAddress.Loopback, 53, 64, LogResolutionPath);
             LocalDnsRelayServer? ipv6 = null;
             try {
                 await ipv4.StartAsync(cancellationToken).ConfigureAwait(false);
                 try {
-                    ipv6 = new LocalDnsRelayServer(resolver, System.Net.IPAddress.IPv6Loopback, 53, 64, LogResolutionPath);
+                    ipv6 = new LocalDnsRelayServer(resolver, IPAddress.IPv6Loopback, 53, 64, LogResolutionPath);
                     await ipv6.StartAsync(cancellationToken).ConfigureAwait(false);
                 }
-                catch (Exception exception) when (exception is System.Net.Sockets.SocketException or PlatformNotSupportedException or NotSupportedException) {
+                catch (Exception exception) when (exception is SocketException or PlatformNotSupportedException or NotSupportedException) {
                     // A listener that was created but failed to start is still disposed.
                     if (ipv6 is not null) await ipv6.DisposeAsync().ConfigureAwait(false);
                     ipv6 = null;
@@ -133,7 +136,7 @@ internal sealed class DnsRelayRuntime : IDnsRelayRuntime
             // The checked cast throws on a label longer than 255 bytes instead of writing a
             // wrapped length.
             stream.WriteByte(checked((byte)label.Length));
-            stream.Write(System.Text.Encoding.ASCII.GetBytes(label));
+            stream.Write(Encoding.ASCII.GetBytes(label));
         }
         stream.WriteByte(0);
         stream.Write([0, 1, 0, 1]);
