@@ -85,7 +85,7 @@ public sealed class ControlClient : IControlClient
     {
         var data = await SendSessionAsync(session, () => Form("v1/connect", ("node_id", nodeId)), "The node could not be connected.", cancellationToken).ConfigureAwait(false);
         var material = Deserialize<CalrezoConnectionMaterial>(data);
-        if (string.IsNullOrWhiteSpace(material.IpOrHost) || string.IsNullOrEmpty(material.Secret) || material.NodePort is <= 0 or > 65535)
+        if (string.IsNullOrWhiteSpace(material.IpOrHost) || string.IsNullOrEmpty(material.Secret) || material.NodePort is <= 0 or > IPEndPoint.MaxPort)
             throw new ControlApiException("The connection material is incomplete.");
         return material;
     }

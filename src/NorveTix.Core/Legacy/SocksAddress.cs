@@ -39,7 +39,7 @@ public sealed class SocksAddress
     public static SocksAddress FromHostAndPort(string host, int port)
     {
         if (string.IsNullOrWhiteSpace(host)) throw new ArgumentException("Host is required.", nameof(host));
-        if (port <= 0 || port > 65535) throw new ArgumentOutOfRangeException(nameof(port), "Port must be in the range 1-65535.");
+        if (port <= 0 || port > IPEndPoint.MaxPort) throw new ArgumentOutOfRangeException(nameof(port), "Port must be in the range 1-65535.");
 
         byte[] bytes;
         if (IPAddress.TryParse(host, out var address))
