@@ -18,9 +18,8 @@ internal sealed class NoopDnsProtectionClient : IDnsProtectionClient
     public Task RecoverOrphanedAsync(CancellationToken cancellationToken) => Task.CompletedTask;
     public Task ShutdownBrokerAsync(CancellationToken cancellationToken) => Task.CompletedTask;
     /// <summary>
-    /// Positional arguments are assumed to be success first, then active, going by the summary that
-    /// status reports success with protection inactive. Callers therefore never see this client as
-    /// failing or as protecting.
+    /// Status reports success with protection inactive, so callers never see this client as failing
+    /// or as protecting.
     /// </summary>
     public Task<DnsProtectionCommandResponse> GetStatusAsync(CancellationToken cancellationToken) => Task.FromResult(new DnsProtectionCommandResponse(true, false, null, null));
 }
