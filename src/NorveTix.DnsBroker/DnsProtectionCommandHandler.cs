@@ -118,8 +118,14 @@ internal sealed class DnsProtectionCommandHandler(
     private async Task ExpireAsync() {
         await _gate.WaitAsync().ConfigureAwait(false);
         try {
-            // A renewal that took the gate first has moved the end on.
-            if (_active is null || timeProvider.GetUtcNow() < _leaseEnd) return;
+            // A renewal that took the gate first has moved the end on; a timer that came due a moment
+            // early waits out the rest.
+            if (_active is null) return;
+            var left = _leaseEnd - timeProvider.GetUtcNow();
+            if (left > TimeSpan.Zero) {
+                _lease?.Change(left, Timeout.InfiniteTimeSpan);
+                return;
+            }
             DnsBrokerLog.Write("lease.expired", null);
             await DeactivateAsync(_active, CancellationToken.None).ConfigureAwait(false);
         }

@@ -16,7 +16,7 @@ public sealed class DnsProtectionCommandHandlerTests : IDisposable
     private readonly List<string> _calls = [];
     private readonly string _dir = Directory.CreateTempSubdirectory().FullName;
     private readonly string _pipe = "NorveTix.Test." + Guid.NewGuid().ToString("N");
-    private readonly FakeTimeProvider _time = new();
+    private readonly SkewedTime _time = new();
     private readonly CancellationTokenSource _stop = new();
     private DnsProtectionFailureStage? _failAt;
     private Task _server = Task.CompletedTask;
@@ -87,6 +87,17 @@ public sealed class DnsProtectionCommandHandlerTests : IDisposable
     }
 
     [Fact]
+    public async Task Lease_TimerDueAMomentEarlyStillExpires() {
+        StartServer();
+        _time.Skew = TimeSpan.FromMilliseconds(1);
+        await SendAsync(Activate);
+        _time.Skew = TimeSpan.Zero;
+        _time.Advance(TimeSpan.FromMinutes(2));
+        _time.Advance(TimeSpan.FromSeconds(1));
+        Assert.False((await SendAsync(Status, null)).Active);
+    }
+
+    [Fact]
     public async Task Recover_RestoresTheLeftoverStateFile() {
         await new DnsProtectionStateStore(StatePath).SaveAsync(new("crashed", DateTimeOffset.UnixEpoch, [WiFi with { Name = "Ethernet" }]), default);
         StartServer();
@@ -132,6 +143,13 @@ public sealed class DnsProtectionCommandHandlerTests : IDisposable
     private Task Call(string name, DnsProtectionFailureStage? stage = null) {
         _calls.Add(name);
         return stage is not null && stage == _failAt ? Task.FromException(new IOException(name + " failed")) : Task.CompletedTask;
+    }
+
+    // Reads the clock a moment ahead of the timers, as the system clock can.
+    private sealed class SkewedTime : FakeTimeProvider
+    {
+        public TimeSpan Skew;
+        public override DateTimeOffset GetUtcNow() => base.GetUtcNow() + Skew;
     }
 
     private sealed class FakeRelay(DnsProtectionCommandHandlerTests test) : IDnsRelayRuntime
